@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using UnityEngine;
 
 namespace SyroNia.Example
@@ -15,8 +14,6 @@ namespace SyroNia.Example
 
         public static int Main()
         {
-            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-
             GameObject plugin = Host.LoadPlugin();
             Host.CreateGame(true);
             MonoBehaviour.RunFrames(0f);
