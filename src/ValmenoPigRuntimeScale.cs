@@ -13,7 +13,7 @@ namespace SyroNia
         /// Waits up to 60 tries at 0.1 s (about 6 s) for the network spawn and a valid scene, then
         /// gives up without changing anything.
         /// </summary>
-        private System.Collections.IEnumerator Start()
+        private IEnumerator Start()
         {
             NetworkObject network = GetComponent<NetworkObject>();
             for (int attempt = 0; attempt < 60; attempt++)
