@@ -711,15 +711,12 @@ namespace SyroNia
             colliderCenter = Vector3.zero;
             colliderSize = Vector3.zero;
 
-            Transform effectiveParent =
-                prefab.transform;
-
             // Scaler visualen etter høyden.
             Bounds raw;
 
             if (!CalculateMeshBounds(
                     visual.transform,
-                    effectiveParent,
+                    prefab.transform,
                     out raw
                 ))
             {
@@ -752,7 +749,7 @@ namespace SyroNia
 
             if (!CalculateMeshBounds(
                     visual.transform,
-                    effectiveParent,
+                    prefab.transform,
                     out scaled
                 ))
             {
@@ -768,7 +765,7 @@ namespace SyroNia
 
             if (!CalculateMeshBounds(
                     visual.transform,
-                    effectiveParent,
+                    prefab.transform,
                     out finalBounds
                 ))
             {
