@@ -994,7 +994,7 @@ namespace SyroNia
             visual.transform.localPosition = Vector3.zero;
             visual.transform.localRotation = Quaternion.identity;
 
-            bool symmetricLicensePlate = scrap.AssetPath
+            bool licensePlate = scrap.AssetPath
                 .StartsWith(
                     "Assets/LicensePlates/",
                     StringComparison.OrdinalIgnoreCase
@@ -1002,11 +1002,11 @@ namespace SyroNia
 
             // Lisensskiltene beholder prefabens egen skala.
             visual.transform.localScale =
-                symmetricLicensePlate
+                licensePlate
                 ? scrap.Model.transform.localScale
                 : Vector3.one;
 
-            if (symmetricLicensePlate)
+            if (licensePlate)
             {
                 Logger.LogInfo(
                     "[VALMENO PLATE SCALE] "
@@ -1084,7 +1084,7 @@ namespace SyroNia
                 Vector3 originalWorldSize = visualRenderer.bounds.size;
 
                 // Bilnøklene skaleres etter lengste kant, øvrige etter høyden.
-                float currentKeySize = carKey
+                float currentSize = carKey
                     ? Mathf.Max(
                         originalWorldSize.x,
                         originalWorldSize.y,
@@ -1094,12 +1094,12 @@ namespace SyroNia
 
                 // Models with no measurable size are left unscaled rather than divided by near
                 // zero.
-                if (currentKeySize > 0.0001f)
+                if (currentSize > 0.0001f)
                 {
-                    float keyScale =
-                        scrap.TargetHeight / currentKeySize;
+                    float factor =
+                        scrap.TargetHeight / currentSize;
 
-                    visual.transform.localScale *= keyScale;
+                    visual.transform.localScale *= factor;
 
                     if (carKey)
                     {
@@ -1107,11 +1107,11 @@ namespace SyroNia
                             "[VALMENO KEY SIZE] "
                             + scrap.Name
                             + " | Lengde før="
-                            + currentKeySize.ToString("F4")
+                            + currentSize.ToString("F4")
                             + " m | Mål="
                             + scrap.TargetHeight.ToString("F4")
                             + " m | Faktor="
-                            + keyScale.ToString("F4")
+                            + factor.ToString("F4")
                             + " | Lengde etter="
                             + Mathf.Max(
                                 visualRenderer.bounds.size.x,
