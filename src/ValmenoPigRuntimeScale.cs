@@ -96,9 +96,9 @@ namespace SyroNia
                 if (renderer == null || !renderer.enabled)
                     continue;
 
-                Bounds rb = renderer.bounds;
-                Vector3 min = rb.min;
-                Vector3 max = rb.max;
+                Bounds rendererBounds = renderer.bounds;
+                Vector3 min = rendererBounds.min;
+                Vector3 max = rendererBounds.max;
 
                 for (int x = 0; x < 2; x++)
                 {
